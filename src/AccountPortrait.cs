@@ -32,8 +32,10 @@ internal static class AccountPortrait
         return new CroppedBitmap(sheet, new Int32Rect(index % 3 * width + (width - size) / 2, index / 3 * height + (height - size) / 2, size, size));
     }
 
-    internal static async Task<BitmapSource> LoadAsync(HttpClient client, Uri avatar, CancellationToken cancellation)
+    internal static async Task<BitmapSource?> LoadAsync(HttpClient client, Uri? avatar, CancellationToken cancellation)
     {
+        // No avatar of the site's own: the caller falls back to the default picture.
+        if (avatar is null) return null;
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
         timeout.CancelAfter(TimeSpan.FromSeconds(10));
         using var response = (await client.GetAsync(avatar, HttpCompletionOption.ResponseHeadersRead, timeout.Token)).EnsureSuccessStatusCode();

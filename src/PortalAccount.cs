@@ -45,6 +45,10 @@ internal sealed class PortalAccount : IDisposable
     public PortalRole[] Roles { get; private set; } = [];
     public BitmapSource? Portrait { get; private set; }
     public GameCabinet? Cabinet { get; private set; }
+    /// Classes the site grants for character creation; null until read, as the cabinet.
+    public IReadOnlySet<int>? GrantedClasses { get; private set; }
+    /// The message of the last refresh or avatar upload; null after a success.
+    public string? Error { get; private set; }
     /// Пароль не сохраняется на диске: лаунчер использует его один раз, чтобы защитный слой игры получил свой вход.
     internal (string Login, string Password)? GameCredentials =>
         Cabinet is { Linked: true, Account.Email: { Length: > 0 } login } && password is not null ? (login, password) : null;
@@ -81,7 +85,8 @@ internal sealed class PortalAccount : IDisposable
                 return "Сайт не вернул профиль. Попробуйте войти в браузере.";
             }
             BitmapSource portrait = await LoadPortraitAsync(client, profile, cancellation);
-            GameCabinet? cabinet = await ReadCabinetAsync(client, cancellation);
+            GameCabinet? cabinet = await ReadOptionalAsync<GameCabinet>(client, "api/game/account", cancellation);
+            CreationRoster? roster = await ReadOptionalAsync<CreationRoster>(client, "api/game/creation-roster", cancellation);
             // Checked after every read and before the swap, so a cancelled sign-in never replaces
             // the active login.
             cancellation.ThrowIfCancellationRequested();
@@ -96,6 +101,7 @@ internal sealed class PortalAccount : IDisposable
             Roles = (profile.Roles ?? []).DistinctBy(static role => role.Code).ToArray();
             Portrait = portrait;
             Cabinet = cabinet;
+            GrantedClasses = roster?.Classes?.ToHashSet();
             return null;
         }
         finally
@@ -110,33 +116,51 @@ internal sealed class PortalAccount : IDisposable
     }
 
     /// Профиль уже после выбора аватара может расходиться с тем, что увидел этот лаунчер при входе.
-    public async Task RefreshAsync(CancellationToken cancellation)
+    public async Task<bool> RefreshAsync(CancellationToken cancellation)
     {
         // Captured once so the check below can tell whether Dispose or a new sign-in swapped the
         // session during the awaits.
         HttpClient? client = session;
         if (client is null)
         {
-            return;
+            return false;
         }
-        Profile? profile = await ReadProfileAsync(client, cancellation);
-        if (profile is null)
+        Profile? profile;
+        BitmapSource portrait;
+        GameCabinet? cabinet;
+        CreationRoster? roster;
+        try
         {
-            return;
+            profile = await ReadProfileAsync(client, cancellation);
+            if (profile is null)
+            {
+                Error = "Сайт не вернул профиль. Попробуйте войти снова.";
+                return false;
+            }
+            portrait = await LoadPortraitAsync(client, profile, cancellation);
+            cabinet = await ReadOptionalAsync<GameCabinet>(client, "api/game/account", cancellation);
+            roster = await ReadOptionalAsync<CreationRoster>(client, "api/game/creation-roster", cancellation);
         }
-        BitmapSource portrait = await LoadPortraitAsync(client, profile, cancellation);
-        GameCabinet? cabinet = await ReadCabinetAsync(client, cancellation);
+        catch (Exception error) when (error is HttpRequestException or JsonException or InvalidDataException or NotSupportedException
+                                          || error is OperationCanceledException && !cancellation.IsCancellationRequested)
+        {
+            Error = "Не удалось обновить профиль. Проверьте подключение.";
+            return false;
+        }
         // Отмена старого обновления не должна уничтожать вход, на который пользователь мог уже переключиться.
         cancellation.ThrowIfCancellationRequested();
         if (session != client)
         {
-            return;
+            return false;
         }
+        Error = null;
         Username = profile.Username;
         Roles = (profile.Roles ?? []).DistinctBy(static role => role.Code).ToArray();
         Portrait = portrait;
         // ReadCabinetAsync returns null on a failed read, so the last known cabinet is kept.
         Cabinet = cabinet ?? Cabinet;
+        GrantedClasses = roster?.Classes?.ToHashSet() ?? GrantedClasses;
+        return true;
     }
 
     /// Отчёт уходит тем же сеансом, что и вход: строгий CSRF-метод использует этот вход и не требует отдельного API-ключа.
@@ -180,13 +204,18 @@ internal sealed class PortalAccount : IDisposable
     {
         if (session is null || cookies?.GetCookies(Site)["tof_csrf"]?.Value is not { Length: > 0 } csrf)
         {
-            return "Сеанс истёк. Войдите снова.";
+            return Error = "Сеанс истёк. Войдите снова.";
+        }
+        DateTime written = File.GetLastWriteTimeUtc(path);
+        if (uploadedPortraits.TryGetValue(path, out DateTime sent) && sent == written)
+        {
+            return Error = null;
         }
         await using FileStream file = File.OpenRead(path);
         // 8_388_608 is 8 × 1024 × 1024 bytes; empty files are rejected too, before any request.
         if (file.Length > 8_388_608 || file.Length == 0)
         {
-            return "Выберите изображение размером до 8 МБ.";
+            return Error = "Выберите изображение размером до 8 МБ.";
         }
         using HttpRequestMessage request = new(HttpMethod.Post, "api/profile/avatar");
         using MultipartFormDataContent form = new();
@@ -197,11 +226,14 @@ internal sealed class PortalAccount : IDisposable
         using HttpResponseMessage response = await session.SendAsync(request, cancellation);
         // 200 or 201 means accepted; 401 or 403 reads as an expired session, anything else as a
         // rejected image.
-        return response.StatusCode is System.Net.HttpStatusCode.OK or System.Net.HttpStatusCode.Created
-            ? null
-            : response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden
-                ? "Сеанс истёк. Войдите снова."
-                : "Сайт не принял изображение. Выберите PNG, JPG, WebP или GIF до 8 МБ.";
+        if (response.StatusCode is System.Net.HttpStatusCode.OK or System.Net.HttpStatusCode.Created)
+        {
+            uploadedPortraits[path] = written;
+            return Error = null;
+        }
+        return Error = response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden
+            ? "Сеанс истёк. Войдите снова."
+            : "Сайт не принял изображение. Выберите PNG, JPG, WebP или GIF до 8 МБ.";
     }
 
     private static async Task<Profile?> ReadProfileAsync(HttpClient client, CancellationToken cancellation)
@@ -234,14 +266,14 @@ internal sealed class PortalAccount : IDisposable
     }
 
     /// Промежуточный сбой входа не удаляет уже известную карточку аккаунта.
-    private static async Task<GameCabinet?> ReadCabinetAsync(HttpClient client, CancellationToken cancellation)
+    private static async Task<T?> ReadOptionalAsync<T>(HttpClient client, string path, CancellationToken cancellation) where T : class
     {
         try
         {
             // The filter swallows HTTP and JSON failures and cancellations the caller did not
             // request, such as the client's 15-second timeout; the caller's own cancellation still
             // propagates.
-            return await client.GetFromJsonAsync<GameCabinet>("api/game/account", cancellation);
+            return await client.GetFromJsonAsync<T>(path, cancellation);
         }
         catch (Exception error) when (error is HttpRequestException or JsonException
                                           || error is OperationCanceledException && !cancellation.IsCancellationRequested)
@@ -273,5 +305,7 @@ internal sealed class PortalAccount : IDisposable
         Roles = [];
         Portrait = null;
         Cabinet = null;
+        GrantedClasses = null;
+        Error = null;
     }
 }
