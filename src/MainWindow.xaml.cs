@@ -43,7 +43,8 @@ public partial class MainWindow : Window
         Music.SelectedValue = WarcraftSoundtrack.Normalize(preferences.Music, null);
         Volume.Value = preferences.Volume;
         ready = true;
-        Apply();
+        ShowTheme();
+        ApplyMusic();
         ShowAccount();
     }
 
@@ -68,9 +69,12 @@ public partial class MainWindow : Window
         account.Dispose();
     }
 
-    void Apply()
+    /// <summary>Artwork builds a new image on each read, so it is read only when the theme changes.</summary>
+    void ShowTheme() => Artwork.ImageSource = (Themes.SelectedItem as LauncherTheme ?? LauncherTheme.All[0]).Artwork;
+
+    /// <summary>Available looks for every track on disk, so it is counted only at start and after a download.</summary>
+    void ApplyMusic()
     {
-        Artwork.ImageSource = (Themes.SelectedItem as LauncherTheme ?? LauncherTheme.All[0]).Artwork;
         music.Apply(preferences);
         DownloadMusic.Visibility = WarcraftSoundtrack.Available < WarcraftSoundtrack.Tracks.Length ? Visibility.Visible : Visibility.Collapsed;
     }
@@ -78,14 +82,16 @@ public partial class MainWindow : Window
     void Save(LauncherPreferences changed)
     {
         preferences = changed;
-        Apply();
+        music.Apply(preferences);
         try { preferences.Save(StateFolder); }
         catch (Exception exception) when (ForPeople(exception)) { Status.Text = exception.Message; }
     }
 
     void Theme_Changed(object sender, SelectionChangedEventArgs e)
     {
-        if (ready && Themes.SelectedItem is LauncherTheme theme) Save(preferences with { Theme = theme.Id });
+        if (!ready || Themes.SelectedItem is not LauncherTheme theme) return;
+        ShowTheme();
+        Save(preferences with { Theme = theme.Id });
     }
 
     void Music_Changed(object sender, SelectionChangedEventArgs e)
@@ -116,7 +122,7 @@ public partial class MainWindow : Window
             Status.Text = "Загружаем музыку...";
             await WarcraftSoundtrack.DownloadMissingAsync(lifetime.Token);
             Status.Text = "";
-            Apply();
+            ApplyMusic();
         }
         catch (Exception exception) when (ForPeople(exception)) { Status.Text = exception.Message; }
         finally { DownloadMusic.IsEnabled = true; }

@@ -157,7 +157,7 @@ internal sealed class PortalAccount : IDisposable
         Username = profile.Username;
         Roles = (profile.Roles ?? []).DistinctBy(static role => role.Code).ToArray();
         Portrait = portrait;
-        // ReadCabinetAsync returns null on a failed read, so the last known cabinet is kept.
+        // ReadOptionalAsync returns null on a failed read, so the last known cabinet is kept.
         Cabinet = cabinet ?? Cabinet;
         GrantedClasses = roster?.Classes?.ToHashSet() ?? GrantedClasses;
         return true;
