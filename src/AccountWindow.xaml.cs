@@ -219,12 +219,20 @@ public partial class AccountWindow : Window
 
     private async Task UpdateProfileAsync(string? avatarPath = null)
     {
-        if (account.Username is null || updatingProfile) return;
+        // A chosen avatar waits for a refresh already in flight instead of being dropped; closing
+        // the window ends the wait.
+        while (avatarPath is not null && updatingProfile && !lifetime.IsCancellationRequested) await Task.Delay(50);
+        if (account.Username is null || updatingProfile || lifetime.IsCancellationRequested) return;
         updatingProfile = true;
         Feedback.Text = "";
-        var refreshed = await account.RefreshAsync(lifetime.Token);
-        // The upload runs only after a successful refresh.
-        if (refreshed && avatarPath is not null) await account.UploadAvatarAsync(avatarPath, lifetime.Token);
+        try
+        {
+            var refreshed = await account.RefreshAsync(lifetime.Token);
+            // The upload runs only after a successful refresh.
+            if (refreshed && avatarPath is not null) await account.UploadAvatarAsync(avatarPath, lifetime.Token);
+        }
+        // Closing the window cancels the requests; the closed window has nothing left to update.
+        catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { return; }
         updatingProfile = false;
         Refresh();
         // Only avatar changes report errors; silent timer refreshes leave Feedback empty.
