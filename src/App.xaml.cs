@@ -16,8 +16,8 @@ namespace IxdaRo.Launcher
         {
             base.OnStartup(e);
 
-            if (e.Args is ["--apply-launcher-update", var targetFile] &&
-                int.TryParse(targetFile, out var processId))
+            if (e.Args is ["--apply-launcher-update", var parentId] &&
+                int.TryParse(parentId, out var processId))
             {
                 LauncherUpdater.ApplyStagedUpdate(processId);
                 Shutdown();

@@ -210,10 +210,10 @@ internal static class LauncherUpdater
 
     private static void VerifyPayload(string stage, Update update)
     {
-        using var digest = File.OpenRead(Path.Combine(stage, Next));
+        using var payload = File.OpenRead(Path.Combine(stage, Next));
         // ToHexString yields uppercase, so the comparison ignores case.
-        if (digest.Length != update.Size
-            || !Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(digest)).Equals(update.Sha256, StringComparison.OrdinalIgnoreCase))
+        if (payload.Length != update.Size
+            || !Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(payload)).Equals(update.Sha256, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("Контрольная сумма обновления лаунчера не совпадает.");
         // The file must also be an assembly named IxdaRo.Launcher with exactly the notice's
         // version; a non-assembly throws BadImageFormatException.

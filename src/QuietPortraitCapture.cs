@@ -63,7 +63,7 @@ namespace IxdaRo.Launcher
                 // Rounding can push a rectangle past the image edge, so it is checked again here
                 // along with the 144 by 180 pixel minimum.
                 if (width < 144 || height < 180 || x + width > screenshot.PixelWidth || y + height > screenshot.PixelHeight) continue;
-                var hasPixels = false;
+                var markerFound = false;
                 // Tries rows from y+1 up to, but not including, y plus 2% of the height; a
                 // 500-pixel height tries rows y+1 to y+9.
                 for (var dy = y + 1; dy < y + Math.Max(2, (int)(height * 0.02)); dy++)
@@ -88,15 +88,15 @@ namespace IxdaRo.Launcher
                         if (bit < 16) first = first << 1 | lit; else second = second << 1 | lit;
                         // The first 16 bits must equal Signature and the last 32 the record's id.
                         if (bit == 15 && first != Signature) break;
-                        if (bit == 47 && second == e.Id) hasPixels = true;
+                        if (bit == 47 && second == e.Id) markerFound = true;
                     }
-                    if (hasPixels) break;
+                    if (markerFound) break;
                 }
-                if (!hasPixels) continue;
+                if (!markerFound) continue;
                 // Drops the top 3% of the height, rounded up, which covers every marker row
                 // searched above; a 500-pixel height loses 15.
-                var deviceEstimate = (int)Math.Ceiling(height * 0.03);
-                var crop = new CroppedBitmap(screenshot, new Int32Rect(x, y + deviceEstimate, width, height - deviceEstimate));
+                var markerBand = (int)Math.Ceiling(height * 0.03);
+                var crop = new CroppedBitmap(screenshot, new Int32Rect(x, y + markerBand, width, height - markerBand));
                 // Frozen so the bitmap can be used from threads other than the one that created
                 // it.
                 crop.Freeze();

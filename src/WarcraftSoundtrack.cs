@@ -56,10 +56,10 @@ internal static class WarcraftSoundtrack
     internal static int Available => Tracks.Count(track => Find(Id(track.File)) != null);
     internal static async Task DownloadMissingAsync(CancellationToken cancellation)
     {
-        var public_key = Path.Combine(AppContext.BaseDirectory, "release-public.pem");
+        var publicKey = Path.Combine(AppContext.BaseDirectory, "release-public.pem");
         // Both early exits return silently, with no result or error to the caller.
-        if (!File.Exists(public_key) || Available == Tracks.Length) return;
-        var installer = new GameInstaller(new LauncherSettings("https://updates.example/game-dist/launcher/soundtrack-manifest.json", public_key), null);
+        if (!File.Exists(publicKey) || Available == Tracks.Length) return;
+        var installer = new GameInstaller(new LauncherSettings("https://updates.example/game-dist/launcher/soundtrack-manifest.json", publicKey), null);
         // The progress object has no handler attached, so progress reports go nowhere.
         await installer.InstallPackageAsync(CacheFolder, new Progress<InstallProgress>(), cancellation);
     }
