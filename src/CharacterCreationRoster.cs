@@ -62,10 +62,8 @@ internal static class CharacterCreationRoster
         {
             var recordOffset = (int)recordsOffset + record * RecordSize;
             var id = (int)ReadUInt32(data, recordOffset + idOffset);
-            /// <summary>
-            /// Ids must be 1 to 14 and unique. A bad id stops the method before anything is
-            /// written, which discards flags already changed in memory.
-            /// </summary>
+            // Ids must be 1 to 14 and unique. A bad id stops the method before anything is
+            // written, which discards flags already changed in memory.
             if (id is < 1 or > RecordCount || !ids.Add(id))
             {
                 return;
@@ -73,11 +71,9 @@ internal static class CharacterCreationRoster
 
             var fieldOffset = recordOffset + flagsOffset;
             var flags = ReadUInt32(data, fieldOffset);
-            /// <summary>
-            /// Classes 1, 3 and 4 are always enabled, and ids 2 and 5 to 13 are enabled only when
-            /// granted. Id 14 is always disabled. With grantedClasses null, id 2 gets the bit set.
-            /// </summary>
-            var updatedFlags = id is 1 or >= 3 and <= 4 || id < RecordCount &&
+            // Classes 1, 3 and 4 are always enabled, and ids 2 and 5 to 13 are enabled only when
+            // granted. Id 14 is always disabled. With grantedClasses null, id 2 gets the bit set.
+            var updatedFlags = id is 1 or 3 or 4 || id < RecordCount &&
                 grantedClasses?.Contains(id) == true
                     ? flags & ~CreationDisabled
                     : flags | CreationDisabled;

@@ -104,7 +104,7 @@ static class GameLaunch
         var configPath = Path.Combine(gameDirectory, "WTF", "Config.wtf");
         if (!File.Exists(configPath)) return false;
         var values = File.ReadLines(configPath)
-            .Select(line => System.Text.RegularExpressions.Regex.Match(
+            .Select(line => Regex.Match(
                 line, """^\s*SET\s+portal\s+"([^"]+)"\s*$""", RegexOptions.IgnoreCase))
             .Where(match => match.Success)
             .Select(match => match.Groups[1].Value)
